@@ -76,8 +76,8 @@ public static partial class DropItemApi
     private static string _unknownDropState;
     /// <summary>
     /// Drops the requested amount of the wielded stack: resolves the held stack, reads its amount,
-    /// asks <see cref="PlacementController.TryGetStackSurfaceTarget"/> for a surface target, and then
-    /// either drops the whole stack through <see cref="ItemDropper.TryDropStackToSurface"/> or spawns
+    /// asks <see cref="PlacementController.TryGetSurfaceTarget"/> for a surface target, and then
+    /// either drops the whole stack through <see cref="ItemDropper.TryDropToSurface"/> or spawns
     /// the requested part and reduces the carried amount.
     /// </summary>
     public static bool TryDropHeldAmount(float ammoToDrop, out float actuallyDropped, out string error)
@@ -104,7 +104,7 @@ public static partial class DropItemApi
             var dropAmount = System.Math.Min(ammoToDrop, heldAmmo);
             if (dropAmount <= 0f) { error = "nothing would be dropped"; return false; }
 
-            if (!PlacementController.TryGetStackSurfaceTarget(player, wielded, out var position, out var rotation, out var reason))
+            if (!PlacementController.TryGetSurfaceTarget(player, wielded, out var position, out var rotation, out var reason))
             { error = "no drop position on a surface: " + reason; return false; }
 
             // Within the tolerance the request counts as the whole stack: holding 30 and asking
@@ -112,7 +112,7 @@ public static partial class DropItemApi
             if (dropAmount >= heldAmmo - AmountTolerance)
             {
                 // The whole stack goes through the native drop path.
-                if (!ItemDropper.TryDropStackToSurface(player, position, rotation, out error)) return false;
+                if (!ItemDropper.TryDropToSurface(player, position, rotation, out error)) return false;
                 // Reports the amount read before the drop, not the requested one.
                 actuallyDropped = heldAmmo;
                 Plugin.Diag("[API] dropped the whole carried stack: slot=" + slot + ", ammo=" + heldAmmo.ToString("F0") + ", item=" + ((Item)wielded).PublicName + ".");

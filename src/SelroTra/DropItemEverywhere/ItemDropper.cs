@@ -155,7 +155,7 @@ internal static partial class ItemDropper
         return true;
     }
 
-    private static bool TryGetPickupSync(ItemEquippable wieldedItem, out iPickupItemSync sync)
+    internal static bool TryGetPickupSync(ItemEquippable wieldedItem, out iPickupItemSync sync)
     {
         sync = null;
         if (wieldedItem == null)

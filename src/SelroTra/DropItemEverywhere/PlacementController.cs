@@ -537,7 +537,7 @@ namespace SelroTra.DropItemEverywhere
         /// The container checks do not apply to a world surface; they are
         /// replaced by a world raycast and a geometric clearance probe below.
         /// </summary>
-        private static bool TryGetSurfaceTarget(LocalPlayerAgent agent, ItemEquippable? item,
+        internal static bool TryGetSurfaceTarget(LocalPlayerAgent agent, ItemEquippable? item,
             out Vector3 position, out Quaternion rotation, out string? reason)
         {
             position = Vector3.zero;

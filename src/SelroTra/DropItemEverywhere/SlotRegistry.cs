@@ -74,6 +74,46 @@ internal static class SlotRegistry
         return $"pack={sample.StorageSlot.ResourcePack != null} consumable={sample.StorageSlot.Consumable != null} keycard={sample.StorageSlot.Keycard != null}";
     }
 
+    /// <summary>
+    /// Gives each storage slot of the container a marker: a child at the slot's local position and
+    /// scale with a trigger box on the interaction layer, which the aim ray and the position probe
+    /// resolve to that slot's state. A container that already has markers keeps them.
+    /// </summary>
+    internal static void CreateSlots(LG_WeakResourceContainer container)
+    {
+        LG_ResourceContainer_Storage storage = container == null ? null : container.m_storage;
+        if (storage == null || StatesByContainer.ContainsKey(container.Pointer))
+        {
+            return;
+        }
+
+        SlotGeometry[] geometry = container.m_isLocker ? LockerSlots : BoxSlots;
+        StorageSlot[] storageSlots = storage.m_storageSlots;
+        var states = new List<ContainerSlotState>();
+        for (int index = 0; index < geometry.Length && index < storageSlots.Length; index++)
+        {
+            var markerObject = new GameObject($"DropItemEverywhere_Slot{index}");
+            markerObject.layer = LayerManager.LAYER_INTERACTION;
+            markerObject.transform.SetParent(container.transform, false);
+            markerObject.transform.localPosition = geometry[index].LocalPosition;
+            markerObject.transform.localScale = geometry[index].LocalScale;
+            markerObject.AddComponent<BoxCollider>().isTrigger = true;
+            var marker = markerObject.AddComponent<ResourceContainerSlot>();
+
+            var state = new ContainerSlotState(marker, container, storage, storageSlots[index], index);
+            StatesByMarker[marker.Pointer] = state;
+            states.Add(state);
+        }
+
+        StatesByContainer[container.Pointer] = states;
+        // Only the first few containers are described, so a large level does not flood the log.
+        if (_containersLogged < 3)
+        {
+            _containersLogged++;
+            Plugin.Diag($"created {states.Count} slot markers for a {(container.m_isLocker ? "locker" : "box")}: {ContainerSlotStateSummary(states)}.");
+        }
+    }
+
     internal static bool TryGetState(ResourceContainerSlot marker, out ContainerSlotState state)
     {
         state = null;
@@ -175,7 +215,7 @@ internal static class SlotRegistry
         }
 
         StatesByItem.Clear();
-        // FindObjectsOfType skips inactive objects, and OnItemSetup re-tracks only Idle items.
+        // FindObjectsOfType skips inactive objects, and OnItemSetup re-tracks only placed items.
         foreach (LG_PickupItem_Sync item in UnityEngine.Object.FindObjectsOfType<LG_PickupItem_Sync>())
         {
             OnItemSetup(item);
@@ -245,8 +285,8 @@ internal static class SlotRegistry
         }
 
         var state = item.GetCurrentState();
-        // Only items lying in the world (Idle) are attached; carried ones are skipped.
-        if (state.status != ePickupItemStatus.Idle)
+        // Only items lying in the world (PlacedInLevel) are attached; carried ones are skipped.
+        if (state.status != ePickupItemStatus.PlacedInLevel)
         {
             return;
         }
@@ -273,7 +313,7 @@ internal static class SlotRegistry
     }
 
     /// <summary>
-    /// Runs before the game applies the state. A pickup is detached first. An Idle placement at a
+    /// Runs before the game applies the state. A pickup is detached first. A placement at a
     /// slot is tracked only if that slot is empty for this item; parenting waits for
     /// AfterItemStateChange.
     /// </summary>
@@ -292,7 +332,7 @@ internal static class SlotRegistry
             return;
         }
 
-        if (newState.status == ePickupItemStatus.Idle && TryFindAt(newState.placement.position, out var match) &&
+        if (newState.status == ePickupItemStatus.PlacedInLevel && TryFindAt(newState.placement.position, out var match) &&
             ItemDropper.TryGetInventorySlot(item.item, out var slot) && match.TryGetAnchor(slot, out _) && match.IsEmptyFor(item))
         {
             TrackItem(match, item);
@@ -311,7 +351,7 @@ internal static class SlotRegistry
         {
             // Finds the state tracked in BeforeItemStateChange even before the transform reaches
             // the slot.
-            case ePickupItemStatus.Idle when TryFindForItem(item, out var state):
+            case ePickupItemStatus.PlacedInLevel when TryFindForItem(item, out var state):
                 TrackItem(state, item);
                 MarkStoredInContainer(item, state);
                 ParentToSlot(state, item);
