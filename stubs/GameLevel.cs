@@ -242,7 +242,7 @@ namespace Player
         // How often the game's own world interaction ran, for the host to show.
         public static int UpdateWorldInteractionsRuns;
 
-        public LocalPlayerAgent m_owner { get; internal set; }
+        public LocalPlayerAgent m_owner { get; set; }
         public LevelGeneration.iPickupItemSync m_bestSelectedInteract { get; private set; }
         public bool HasWorldInteraction => m_bestSelectedInteract != null;
 

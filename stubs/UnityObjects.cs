@@ -67,6 +67,8 @@ namespace UnityEngine
 
     public class Component : Object
     {
+        private bool _destroying;
+
         public Component()
         {
         }
@@ -97,18 +99,21 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class =>
             gameObject.GetComponentsInChildren<T>(includeInactive);
 
+        // The component still compares as alive during its own OnDestroy, as in Unity.
         internal virtual void DestroySelf()
         {
-            if (Destroyed)
+            if (Destroyed || _destroying)
             {
                 return;
             }
 
-            Destroyed = true;
+            _destroying = true;
             if (this is MonoBehaviour)
             {
                 EngineLoop.SendMessage(this, "OnDestroy");
             }
+
+            Destroyed = true;
         }
     }
 

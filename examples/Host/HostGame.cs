@@ -264,6 +264,7 @@ public sealed class HostGame
 
         selected.AttemptPickupInteraction(ePickupItemInteractionType.Pickup, Player.Owner, selected.GetCustomData(),
             selected.transform.position, selected.transform.rotation, _node, false, false);
+        Step(FrameSeconds);
         return true;
     }
 
