@@ -117,7 +117,6 @@ namespace LevelGeneration
         private pItemData_Custom _custom;
 
         public Item item { get; internal set; }
-        public bool IsSetup { get; private set; }
 
         public override pItemData_Custom GetCustomData() => _custom;
         public override pPickupItemState GetCurrentState() => _state;
@@ -134,7 +133,6 @@ namespace LevelGeneration
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Setup()
         {
-            IsSetup = true;
         }
 
         public override void AttemptPickupInteraction(ePickupItemInteractionType type, SNetwork.SNet_Player player, pItemData_Custom custom,
@@ -275,13 +273,10 @@ namespace SNetwork
 
     public static class SNet_SyncManager
     {
-        public static int RecallsDone { get; private set; }
-
         // Run when a checkpoint recall has restored the level.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void OnRecallDone()
         {
-            RecallsDone++;
         }
     }
 }
