@@ -120,11 +120,13 @@ public sealed class HostGame
         return anchor;
     }
 
-    internal void Step(float seconds)
+    // Runs frames for that long; afterFrame, if given, gets the time elapsed after each frame.
+    internal void Step(float seconds, Action<float> afterFrame = null)
     {
         for (var t = 0f; t < seconds - 1e-4f; t += FrameSeconds)
         {
             EngineLoop.Step(FrameSeconds);
+            afterFrame?.Invoke(t + FrameSeconds);
         }
     }
 
@@ -237,15 +239,14 @@ public sealed class HostGame
 
         Input.SetKey(key, true);
         var traced = 0f;
-        for (var t = 0f; t < seconds - 1e-4f; t += FrameSeconds)
+        Step(seconds, elapsed =>
         {
-            EngineLoop.Step(FrameSeconds);
-            if (t + FrameSeconds >= traced + 0.1f - 1e-4f)
+            if (elapsed >= traced + 0.1f - 1e-4f)
             {
                 traced += 0.1f;
                 _out.WriteLine($"  [{key} held {traced:F1}s] {DescribePrompt()} ghost={DescribeGhost()}");
             }
-        }
+        });
 
         Input.SetKey(key, false);
         Step(ReleaseSeconds);
