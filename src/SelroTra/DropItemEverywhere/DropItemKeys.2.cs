@@ -549,7 +549,15 @@ internal static class DropPreview
         // The stored item id is reset even with no object, so the next Show always instantiates a
         // new one.
         if (_ghost == null) { _ghostItemCrc = 0; return; }
-        try { Object.Destroy(_ghost); }
+        try
+        {
+            Object.Destroy(_ghost);
+            // The material copies made by renderer.materials outlive the object; Destroy waits for
+            // the end of the frame, so the renderers still hand them over.
+            foreach (var renderer in _ghost.GetComponentsInChildren<Renderer>(true))
+                foreach (var material in renderer.materials)
+                    if (material != null) Object.Destroy(material);
+        }
         catch (Exception e) { Report("Failed to destroy the placement preview: ", e); }
         _ghost = null;
         _ghostItemCrc = 0;

@@ -100,6 +100,18 @@ static class DropPreview
         try
         {
             UnityEngine.Object.Destroy(_ghost);
+            // The material copies that ApplyGhostLook took from Renderer.materials outlive the
+            // object. Destroy waits for the end of the frame, so the renderers still hand them over.
+            foreach (var r in _ghost.GetComponentsInChildren<Renderer>(true))
+            {
+                foreach (var mat in r.materials)
+                {
+                    if (mat != null)
+                    {
+                        UnityEngine.Object.Destroy(mat);
+                    }
+                }
+            }
         }
         catch (Exception ex)
         {

@@ -302,9 +302,9 @@ internal static class InteractionPrompt
                 return text;
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            Report(ex);
+            // The fallback below still works, so no pause starts and no failure is reported.
         }
 
         // Defaults are "{0}" for the drop text and "[{0}]" for the button, so "E" becomes "[E]".

@@ -275,10 +275,10 @@ internal static class InteractionPrompt
                 return text;
             }
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            // The pre-formats fall back to a raw template, never empty.
-            Report(exception);
+            // The pre-formats fall back to a raw template, never empty. The prompt still works with
+            // it, so no pause starts and no failure is reported.
         }
 
         // The fallbacks still contain "{0}": the message becomes just the item name, and the
