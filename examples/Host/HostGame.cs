@@ -306,6 +306,10 @@ public sealed class HostGame
         return true;
     }
 
+    // Every item of the level, carried ones included.
+    internal static ItemInLevel[] Items() =>
+        EngineLoop.SceneObjects.Select(g => g.GetComponent<ItemInLevel>()).Where(i => i != null).ToArray();
+
     private static string DescribePrompt()
     {
         var layer = GuiManager.InteractionLayer;
@@ -328,7 +332,7 @@ public sealed class HostGame
         _out.WriteLine($"  {DescribePrompt()}");
         _out.WriteLine($"  ghost: {DescribeGhost()}");
         _out.WriteLine($"  vanilla runs: worldInteractions={PlayerInteraction.UpdateWorldInteractionsRuns} packInteraction={Gear.ResourcePackFirstPerson.UpdateInteractionRuns}");
-        var items = EngineLoop.SceneObjects.Select(g => g.GetComponent<ItemInLevel>()).Where(i => i != null).ToArray();
+        var items = Items();
         foreach (var (name, container) in new[] { ("locker", Locker), ("box", Box), ("closedbox", ClosedBox) })
         {
             var slots = container.m_storage.m_storageSlots.Select((slot, i) =>

@@ -2,6 +2,7 @@ using System.Linq;
 using Gear;
 using Player;
 using SelroTra.DropItemEverywhere;
+using SelroTra.DropItemEverywhere.Host;
 using Xunit;
 
 namespace DropItemEverywhere.Tests;
@@ -37,7 +38,7 @@ public class ContainerStoreTests
         var session = new Session();
         session.Run("wield pack 60", "look locker 0", "hold E 0.6", "pickup");
         Assert.Equal(60f, session.CarriedAmount());
-        Assert.DoesNotContain(session.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
+        Assert.DoesNotContain(HostGame.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
 
         session.Run("wait 1", "hold E 0.6", "recall");
 

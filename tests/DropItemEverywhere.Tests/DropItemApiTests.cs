@@ -1,6 +1,7 @@
 using System.Linq;
 using LevelGeneration;
 using SelroTra.DropItemEverywhere;
+using SelroTra.DropItemEverywhere.Host;
 using SNetwork;
 using UnityEngine;
 using Xunit;
@@ -42,7 +43,7 @@ public class DropItemApiTests
 
         Assert.Contains("api drop: False dropped=0 only the expedition host can place part of a stack", session.Log);
         Assert.Equal(60f, session.CarriedAmount());
-        Assert.DoesNotContain(session.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
+        Assert.DoesNotContain(HostGame.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
     }
 
     [Fact]
@@ -54,7 +55,7 @@ public class DropItemApiTests
         session.Run("api drop 20");
 
         Assert.Contains("one provably new drop was removed again", session.Log);
-        Assert.DoesNotContain(session.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
+        Assert.DoesNotContain(HostGame.Items(), i => i.gameObject.activeInHierarchy && i.PublicName == "Resource Pack");
         Assert.Equal(60f, session.CarriedAmount());
 
         // Two new drops appear, so neither can be told to be this call's.
@@ -67,7 +68,7 @@ public class DropItemApiTests
         session.Run("api drop 20", "api drop 10");
 
         Assert.Contains("the world state is UNKNOWN (more than one new object", session.Log);
-        Assert.Equal(2, session.Items().Count(i => i.gameObject.activeInHierarchy && i.GetCustomData().ammo == 20f));
+        Assert.Equal(2, HostGame.Items().Count(i => i.gameObject.activeInHierarchy && i.GetCustomData().ammo == 20f));
         Assert.Contains("api drop: False dropped=0 splitting is disabled for this session", session.Log);
         Assert.Equal(60f, session.CarriedAmount());
     }
@@ -82,7 +83,7 @@ public class DropItemApiTests
         Assert.Contains("api drop: False dropped=0 no drop position on a surface: no surface in reach", session.Log);
         Assert.Contains("api drop: False dropped=0 the carried stack holds nothing", session.Log);
 
-        session.Game.Wield(SelroTra.DropItemEverywhere.Host.HostGame.Weapon, 1f);
+        session.Game.Wield(HostGame.Weapon, 1f);
         session.Run("api amount");
         Assert.Contains("api amount: False 0 the carried item is not a resource pack or consumable (item=Pistol)", session.Log);
     }

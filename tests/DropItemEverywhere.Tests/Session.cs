@@ -44,11 +44,8 @@ internal sealed class Session
         }
     }
 
-    internal ItemInLevel[] Items() =>
-        EngineLoop.SceneObjects.Select(g => g.GetComponent<ItemInLevel>()).Where(i => i != null).ToArray();
-
     internal ItemInLevel PlacedItem(string name, float ammo) =>
-        Items().Single(i => i.PublicName == name && i.gameObject.activeInHierarchy && i.GetCustomData().ammo == ammo);
+        HostGame.Items().Single(i => i.PublicName == name && i.gameObject.activeInHierarchy && i.GetCustomData().ammo == ammo);
 
     internal float CarriedAmount()
     {
