@@ -205,10 +205,9 @@ public sealed class Plugin : BasePlugin
         try
         {
             Config.ConfigReloaded += OnConfigReloaded;
-            // This message only describes the polling; the poll interval is actually decided by
-            // ConfigReloadGate.IsPollDue.
+            // This message only describes the polling; ConfigReloadGate.IsPollDue enforces the interval.
             Diag(
-                $"config hot reload armed: polling '{SafeConfigPath()}' every {0.5f:F1}s and listening to ConfigFile.ConfigReloaded.");
+                $"config hot reload armed: polling '{SafeConfigPath()}' every {ConfigReloadGate.PollIntervalSeconds:F1}s and listening to ConfigFile.ConfigReloaded.");
         }
         catch (Exception ex)
         {
@@ -447,7 +446,8 @@ public sealed class Plugin : BasePlugin
             }
 
             Diag($"ui probe ({stage}): interactionLayer={layer}" +
-                 $" dropText='{ProbeText(864)}' buttonText='{ProbeText(827)}'" +
+                 $" dropText='{ProbeText(InteractionPrompt.DropItemTextId)}'" +
+                 $" buttonText='{ProbeText(InteractionPrompt.ButtonPromptTextId)}'" +
                  $" previewPrefabs={ProbePreviewPrefabs()} useBinding='{ProbeBinding()}'");
         }
         catch (Exception ex)
@@ -489,12 +489,12 @@ public sealed class Plugin : BasePlugin
             var buckets = ItemSpawnManager.m_loadedPrefabsPerItemMode;
             // -1 means the bucket does not exist and -2 means the probe threw, so the log can tell
             // these apart from a real count of zero.
-            if (buckets == null || buckets.Length <= 2 || buckets[2] == null)
+            if (buckets == null || buckets.Length <= DropPreview.PreviewItemMode || buckets[DropPreview.PreviewItemMode] == null)
             {
                 return -1;
             }
 
-            return buckets[2].Count;
+            return buckets[DropPreview.PreviewItemMode].Count;
         }
         catch (Exception ex)
         {

@@ -11,7 +11,7 @@ namespace SelroTra.DropItemEverywhere;
 static class DropPreview
 {
     // Index of the preview item mode in ItemSpawnManager's prefab table.
-    private const int PreviewItemMode = 2;
+    internal const int PreviewItemMode = 2;
 
     // Alpha of the ghost tint.
     private const float GhostAlpha = 0.25f;

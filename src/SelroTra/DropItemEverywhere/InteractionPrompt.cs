@@ -19,8 +19,8 @@ namespace SelroTra.DropItemEverywhere;
 internal static class InteractionPrompt
 {
     // LocaleText ids from the vanilla localization.
-    private const uint DropItemTextId = 864u;
-    private const uint ButtonPromptTextId = 827u;
+    internal const uint DropItemTextId = 864u;
+    internal const uint ButtonPromptTextId = 827u;
 
     // If a write/clear throws, stop poking the widget for a while instead of throwing every
     // frame from the input hook.
