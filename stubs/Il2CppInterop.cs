@@ -24,9 +24,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         internal static IntPtr NewPointer() => new IntPtr(Interlocked.Add(ref _nextPointer, 16));
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-        public T Cast<T>() where T : Il2CppObjectBase =>
-            this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}");
     }
 }
 

@@ -115,7 +115,7 @@ public static partial class DropItemApi
                 if (!ItemDropper.TryDropToSurface(player, position, rotation, out error)) return false;
                 // Reports the amount read before the drop, not the requested one.
                 actuallyDropped = heldAmmo;
-                Plugin.Diag("[API] dropped the whole carried stack: slot=" + slot + ", ammo=" + heldAmmo.ToString("F0") + ", item=" + ((Item)wielded).PublicName + ".");
+                Plugin.Diag("[API] dropped the whole carried stack: slot=" + slot + ", ammo=" + heldAmmo.ToString("F0") + ", item=" + wielded.PublicName + ".");
                 return true;
             }
             return TryDropPartial(player, wielded, slot, sync, heldAmmo, dropAmount, position, rotation, out actuallyDropped, out error);
@@ -151,13 +151,12 @@ public static partial class DropItemApi
         error = null;
         // Only the partial path requires the host; the whole-stack drop above does not check this.
         if (!SNetwork.SNet.IsMaster) { error = "only the expedition host can place part of a stack"; return false; }
-        var item = (Item)wielded;
-        var itemId = item.pItemData.itemID_gearCRC;
+        var itemId = wielded.pItemData.itemID_gearCRC;
         if (!ItemSpawnManager.ReadyToSpawnItems) { error = "the level is not ready to spawn items yet"; return false; }
         if (!ItemSpawnManager.ItemHasMode(itemId, ItemMode.Pickup)) { error = "the item has no pickup prefab"; return false; }
 
         // The drop carries the wielded item's data with only the slot and the amount replaced.
-        var copy = item.pItemData;
+        var copy = wielded.pItemData;
         copy.slot = slot;
         copy.custom.ammo = dropAmount;
 
@@ -241,7 +240,7 @@ public static partial class DropItemApi
 
         actuallyDropped = dropAmount;
         Plugin.Diag("[API] dropped part of the carried stack: slot=" + slot + ", dropped=" + dropAmount.ToString("F0") + ", kept=" + remainingAmmo.ToString("F0")
-            + ", held=" + heldAmmo.ToString("F0") + ", item=" + item.PublicName
+            + ", held=" + heldAmmo.ToString("F0") + ", item=" + wielded.PublicName
             + ", position=(" + position.x.ToString("F2") + ", " + position.y.ToString("F2") + ", " + position.z.ToString("F2") + ").");
         return true;
     }
@@ -371,7 +370,7 @@ public static partial class DropItemApi
                         // The verdict carries only an instance id, so the live object is looked up
                         // again among the swept ones.
                         if (seen[i].GetInstanceID() != decision.InstanceId) continue;
-                        DestroySpawned(seen[i].Cast<Item>(), "provably this call's leftover drop");
+                        DestroySpawned(seen[i], "provably this call's leftover drop");
                         Plugin.Logger?.LogWarning("[API] the spawn call failed but created exactly one drop that was provably new (absent from the pre-spawn snapshot, matching amount/slot/position); it was removed again. Every other world item was left untouched.");
                         return "one provably new drop was removed again (no pre-existing item was touched)";
                     }
